@@ -1,14 +1,12 @@
-// Stand-in for the WebView2 control (Microsoft.Web.WebView2), built where the real one cannot run.
-// It renders nothing and runs none of a page's own scripts: it maps virtual hosts to folders, raises
-// the control's events and evaluates DevTools expressions with Jint. Send, NewWindow and Download play
-// the page's part.
+// Stand-in for the WebView2 control, built where the real one can't run. It renders nothing and runs
+// none of a page's scripts; DevTools expressions are evaluated with Jint. Send, NewWindow and Download
+// play the page's part.
 using Jint;
 using Jint.Native;
 using Jint.Native.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -87,7 +85,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly Dictionary<string, string> hosts = [];
         private readonly List<Regex> filters = [];
-        private readonly Engine page = new();
+        private readonly Engine page = new Engine().Execute("var window = globalThis");
         public CoreWebView2Environment Environment => environment;
         public CoreWebView2Settings Settings { get; } = new();
         public string Source { get; private set; } = "about:blank";
@@ -110,7 +108,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson)
         {
-            page.Execute("var window = globalThis");
             var parameters = new JsonParser(page).Parse(parametersAsJson).AsObject();
             JsValue result = page.Evaluate(parameters.Get("expression").AsString());
             if (parameters.Get("awaitPromise") == JsBoolean.True) result = result.UnwrapIfPromise();
@@ -121,7 +118,7 @@ namespace Microsoft.Web.WebView2.Core
         // The page sends a request; null where nothing answers it.
         public async Task<CoreWebView2WebResourceResponse?> Send(string method, string uri, string body = "", IDictionary<string, string>? headers = null)
         {
-            if (filters.Any(f => f.IsMatch(uri)))
+            if (filters.Exists(f => f.IsMatch(uri)))
             {
                 CoreWebView2WebResourceRequestedEventArgs args = new()
                 {
